@@ -109,9 +109,13 @@ namespace PriceList
 				throw new FileNotFoundException(string.Format("{0}: {1}", "Configuration file not found:", _configFilePath));
 
 			var doc = new XmlDocument();
-			// Definitions load before providers. Nothing is cleared first, so calling Reload again
-			// appends duplicate providers and locations, and duplicate display-name keys throw.
+			// Definitions load before providers. What an earlier load read is cleared first, so
+			// the lists hold the file's content once.
 			doc.Load(_configFilePath);
+
+			_configuredDisplayNames.Clear();
+			_locations.Clear();
+			_providers.Clear();
 
 			LoadDefinitions(doc);
 
@@ -172,7 +176,7 @@ namespace PriceList
 
 				// Providers that fail the search are skipped silently. Their failure reason is not
 				// passed back to the caller.
-				if (partialInstance.ProviderSearchFailure == FailureReason.None)
+				if (partialInstance.ProviderSearchFailure == FailureReason.NoError)
 				{
 					// Get the budget items for the partial instance for
 					// apples to apples comparison.

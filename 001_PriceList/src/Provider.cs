@@ -236,9 +236,7 @@ namespace PriceList
 			{
 				if (!node.HasAttributes)
 				{
-					// The "{0}" placeholder is never filled, so the message is logged exactly as
-					// written.
-					_log.Warning(LogContext, "Provider {0} - common pricing - perunit missing attributes.");
+					_log.Warning(LogContext, "Provider {0} - common pricing - perunit missing attributes.", Name);
 					continue;
 				}
 

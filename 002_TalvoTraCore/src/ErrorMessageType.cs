@@ -9,7 +9,11 @@ namespace TalvoTra.Core
         None = 0,
         Show = 1,
         PollingShow = 2,
-        Cancel = 4
+        Cancel = 4,
+        Success = 8,
+        Error = 16,
+        Warning = 32,
+        DataRetrivalCanceled = 64
     }
 }
 #pragma warning restore 1591

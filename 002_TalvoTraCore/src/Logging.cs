@@ -97,11 +97,11 @@ namespace TalvoTra.Core
                 // nothing is logged.
                 if (args.Length > 0)
                 {
-                    this.Info(context, string.Format(CultureInfo.InvariantCulture, format, args));
+                    this.Info(context, (object)string.Format(CultureInfo.InvariantCulture, format, args));
                 }
                 else
                 {
-                    this.Info(context, format);
+                    this.Info(context, (object)format);
                 }
             }
             catch
@@ -116,11 +116,11 @@ namespace TalvoTra.Core
             {
                 if (args.Length > 0)
                 {
-                    this.Error(context, string.Format(CultureInfo.InvariantCulture, format, args));
+                    this.Error(context, (object)string.Format(CultureInfo.InvariantCulture, format, args));
                 }
                 else
                 {
-                    this.Error(context, format);
+                    this.Error(context, (object)format);
                 }
             }
             catch
@@ -135,11 +135,11 @@ namespace TalvoTra.Core
             {
                 if (args.Length > 0)
                 {
-                    this.Warning(context, string.Format(CultureInfo.InvariantCulture, format, args));
+                    this.Warning(context, (object)string.Format(CultureInfo.InvariantCulture, format, args));
                 }
                 else
                 {
-                    this.Warning(context, format);
+                    this.Warning(context, (object)format);
                 }
             }
             catch
@@ -154,11 +154,11 @@ namespace TalvoTra.Core
             {
                 if (args.Length > 0)
                 {
-                    this.Debug(context, string.Format(CultureInfo.InvariantCulture, format, args));
+                    this.Debug(context, (object)string.Format(CultureInfo.InvariantCulture, format, args));
                 }
                 else
                 {
-                    this.Debug(context, format);
+                    this.Debug(context, (object)format);
                 }
             }
             catch

@@ -357,7 +357,9 @@ namespace TalvoTra.VMware
                             vCenterController.Log.Error(_logContext, "Cannot get valid history data from server");
                             continue;
                         }
-                        foreach (PerfMetricSeriesCSV val in vals)
+                        // Writes come before reads, so the reads add to the sum after the write update has
+                        // replaced the overlapped share of it.
+                        foreach (PerfMetricSeriesCSV val in vals.OrderBy(v => _counterToID.ContainsKey(v.id.counterId) && _counterToID[v.id.counterId] == "disk.numberRead.summation"))
                         {
                             if (!_counterToID.ContainsKey(val.id.counterId))
                             {
@@ -472,8 +474,8 @@ namespace TalvoTra.VMware
                     pData.IOPS.UpdatePerfData(totalDispatchs, period);
                     break;
                 case "disk.numberread.summation":
-                    // Reads only add to the IOPS sum. The write counter case makes the full
-                    // update, so the order of the two series in the result can affect the figures.
+                    // Reads only add to the IOPS sum, after the write counter case has made the full
+                    // update.
                     pData.IOPS.UpdateSumOnly(totalDispatchs, period);
                     break;
                 case "net.received.average":

@@ -288,13 +288,11 @@ namespace TalvoTra.VMware
             {
                 double seconds = 0;
                 double avgVal = this.SampleValue / this.Seconds;
-                // RemoveAt shifts the list while i grows, so this loop removes every other window
-                // from the front, not a contiguous block.
                 for (int i = 0; i < AvailablePeriods / 2; i++)
                 {
                     seconds += (_timeSpans[i][1] - _timeSpans[i][0]).TotalSeconds;
-                    _timeSpans.RemoveAt(i);
                 }
+                _timeSpans.RemoveRange(0, AvailablePeriods / 2);
                 this.SampleValue -= seconds * avgVal;
             }
 

@@ -479,6 +479,8 @@ namespace TalvoTra.VMware
 					hdd = -1;
 					usedHDD = -1;
 					if (disks != null && disks.Count() > 0) {
+						hdd = 0;
+						usedHDD = 0;
 						foreach (GuestDiskInfo part in disks) {
 							hdd += part.capacity;
 							usedHDD += part.capacity - part.freeSpace;
@@ -552,10 +554,13 @@ namespace TalvoTra.VMware
 
 		long CalculateHDD(VirtualDevice[] devs)
 		{
-			// The result is -1 when the device list is null.
+			// The result is -1 when the device list is null or holds no virtual disk.
 			long result = -1;
 			if (devs != null) {
 				var disks = devs.Where((dv) => { return dv is VirtualDisk; });
+				if (disks.Any()) {
+					result = 0;
+				}
 				foreach (VirtualDevice dev in disks) {
 					var virtualDisk = (VirtualDisk)dev;
 					result += virtualDisk.capacityInKB;

@@ -61,13 +61,11 @@ namespace PriceList.Budget
 						if (string.IsNullOrEmpty(min))
 							throw new InvalidDataException("overage min not set");
 
-						// This parse uses the current culture, unlike the price parse, so decimal
-						// limits depend on the machine locale.
-						var minDouble = double.Parse(min);
+						var minDouble = double.Parse(min, CultureInfo.InvariantCulture);
 
 						double? maxDouble = null;
 						if (!string.IsNullOrEmpty(max))
-							maxDouble = double.Parse(max);
+							maxDouble = double.Parse(max, CultureInfo.InvariantCulture);
 
 						overageDescriptors.Add(new PerItemOverageDescriptor
 						{
@@ -138,9 +136,7 @@ namespace PriceList.Budget
 					break;
 				}
 
-				// Stops once fewer than one whole unit remains, because the cast truncates the
-				// value.
-				if ((int)dataRemaining <= 0)
+				if (dataRemaining <= 0)
 					break;
 			}
 
