@@ -56,7 +56,10 @@ namespace TalvoTra.Tests
         private Dictionary<string, VirtualMachine> Collect(PollingSettings polling)
         {
             Assert.Null(vCenterController.GetDataFromServer(Settings, Handle, polling, false));
-            return WaitFor(machines => machines.Where(m => m.IsRunning).All(m => m.IOPS > 0));
+            var result = WaitFor(machines => machines.Where(m => m.IsRunning).All(m => m.IOPS > 0));
+            // The property worker may report Success while the performance worker is still adding up.
+            Thread.Sleep(200);
+            return result;
         }
 
         [Fact]
