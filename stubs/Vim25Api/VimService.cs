@@ -30,7 +30,6 @@ namespace Vim25Api
         public PerfEntityMetricBase[] QueryPerf(ManagedObjectReference _this, PerfQuerySpec[] querySpec)
         {
             var result = new List<PerfEntityMetricBase>();
-            var counters = _inventory.SelectNodes("counter").Cast<XmlElement>().ToArray();
             long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
             foreach (var spec in querySpec)
@@ -43,22 +42,18 @@ namespace Vim25Api
 
                 long interval = spec.intervalId;
                 long newest = now / interval * interval;
-                var times = new List<long>();
-                if (spec.maxSampleSpecified)
+                long first = newest - (spec.maxSample - 1) * interval;
+                long last = newest;
+                if (!spec.maxSampleSpecified)
                 {
-                    for (long time = newest - (spec.maxSample - 1) * interval; time <= newest; time += interval)
-                    {
-                        times.Add(time);
-                    }
+                    first = (new DateTimeOffset(spec.startTime.ToUniversalTime()).ToUnixTimeSeconds() / interval + 1) * interval;
+                    last = Math.Min(newest, new DateTimeOffset(spec.endTime.ToUniversalTime()).ToUnixTimeSeconds());
                 }
-                else
+
+                var times = new List<long>();
+                for (long time = first; time <= last; time += interval)
                 {
-                    long start = new DateTimeOffset(spec.startTime.ToUniversalTime()).ToUnixTimeSeconds();
-                    long end = Math.Min(newest, new DateTimeOffset(spec.endTime.ToUniversalTime()).ToUnixTimeSeconds());
-                    for (long time = (start / interval + 1) * interval; time <= end; time += interval)
-                    {
-                        times.Add(time);
-                    }
+                    times.Add(time);
                 }
 
                 if (times.Count == 0)
@@ -69,7 +64,7 @@ namespace Vim25Api
                 var series = new List<PerfMetricSeriesCSV>();
                 foreach (var metric in spec.metricId)
                 {
-                    var counter = counters.FirstOrDefault(c => ServiceUtil.Int(c, "key") == metric.counterId);
+                    var counter = (XmlElement)_inventory.SelectSingleNode(string.Format("counter[@key='{0}']", metric.counterId));
                     var sample = counter == null ? null : (XmlElement)vm.SelectSingleNode(string.Format("sample[@counter='{0}.{1}.{2}']", counter.GetAttribute("group"), counter.GetAttribute("name"), counter.GetAttribute("rollup")));
                     if (sample == null)
                     {
