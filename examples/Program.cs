@@ -22,7 +22,7 @@ namespace Example
         {
             CultureInfo.CurrentCulture = new CultureInfo("en-GB");
             Logging.SetTraceLevel(TraceLevel.Verbose);
-            var priceListPath = args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "pricelist.xml");
+            var priceListPath = args.Length > 0 ? args[0] : "pricelist.xml";
 
             PricingJobs(priceListPath);
             VCenterJobs(new ConnectionSettings(args.Length > 1 ? args[1] : "localhost", args.Length > 2 ? args[2] : "administrator", args.Length > 3 ? args[3] : "vmware", null, null));

@@ -57,16 +57,27 @@ namespace TalvoTra.Tests
                         log.Flush();
                     }
                 }
+
+                var text = ReadLog();
+                Assert.InRange(new FileInfo(LogFile).Length, 3000, 4000);
+                Assert.EndsWith("INFO  Cap entry 149\r\n", text);
+                Assert.DoesNotContain("entry 000", text);
+
+                // One flush that alone passes the cap keeps none of the old content.
+                for (int i = 0; i < 100; i++)
+                {
+                    log.Info("Cap", "batch {0:000}", i);
+                }
+                log.Flush();
+                text = ReadLog();
+                Assert.DoesNotContain("entry 149", text);
+                Assert.Contains("batch 000", text);
+                Assert.EndsWith("INFO  Cap batch 099\r\n", text);
             }
             finally
             {
                 Logging.SetTraceLevel(TraceLevel.Off);
             }
-
-            var text = ReadLog();
-            Assert.InRange(new FileInfo(LogFile).Length, 3000, 4000);
-            Assert.EndsWith("INFO  Cap entry 149\r\n", text);
-            Assert.DoesNotContain("entry 000", text);
         }
     }
 }

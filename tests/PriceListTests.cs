@@ -51,6 +51,15 @@ namespace TalvoTra.Tests
         }
 
         [Fact]
+        public void LoadsAMissingPathFromTheFileOfThatNameBesideTheAssembly()
+        {
+            var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "pricelist.xml");
+
+            Assert.Equal(3, new ConfigParser(missing).Providers.Count);
+            Assert.Equal(3, new CurrencyProvider(missing).PriceListCurrencies.Count);
+        }
+
+        [Fact]
         public void PricesComputeServerAcrossProviders()
         {
             var parser = new ConfigParser(PriceListPath);

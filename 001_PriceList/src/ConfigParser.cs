@@ -86,7 +86,7 @@ namespace PriceList
 			if (!File.Exists(path))
 			{
 				// Try to fix the path, try with the executing directory in folder first.					
-				_configFilePath = string.Format("{0}\\{1}", Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), Path.GetFileName(path));
+				_configFilePath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), Path.GetFileName(path));
 			}
 			else
 			{

@@ -454,7 +454,7 @@ namespace PriceList
             {
                 // Only the file name is kept and looked up next to the running assembly, so any
                 // directory part of a missing path is dropped.
-                _configFilePath = string.Format("{0}\\{1}",
+                _configFilePath = Path.Combine(
                 Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location), //<-- Location of executing assembly 
                 Path.GetFileName(path));
             }

@@ -94,13 +94,13 @@ namespace TalvoTra.Core
                                     {
                                         fileStream.Position = fileStream.Length - offset;
                                         fileStream.Read(buffer, 0, offset);
-
-                                        // The file is reopened with Truncate, and the kept tail is
-                                        // written back at the start.
-                                        fileStream.Close();
-                                        fileStream = new FileStream(this._targetFile, FileMode.Truncate, FileAccess.Write);
-                                        fileStream.Write(buffer, 0, offset);
                                     }
+
+                                    // The file is reopened with Truncate, and the kept tail, if any,
+                                    // is written back at the start.
+                                    fileStream.Close();
+                                    fileStream = new FileStream(this._targetFile, FileMode.Truncate, FileAccess.Write);
+                                    fileStream.Write(buffer, 0, offset);
                                 }
                                 catch
                                 {
