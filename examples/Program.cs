@@ -106,7 +106,7 @@ namespace Example
             vCenterController.SaveDataToFile();
             var dataFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ValteMex\TalvoTra\VMPerfData.xml");
             Console.WriteLine("Stored figures in {0}:", dataFile);
-            Console.WriteLine(File.ReadAllText(dataFile));
+            Console.WriteLine(File.Exists(dataFile) ? File.ReadAllText(dataFile) : "  none: the folder is not writable");
 
             PrintFigures("Second collection, starting from the stored figures:", Run(settings, polling, false));
             vCenterController.Cancel();
@@ -132,9 +132,10 @@ namespace Example
                 throw error;
             }
 
-            // Success may come first from the property worker; the figures follow from the performance worker.
+            // Either worker may report Success first: the performance worker with no machines yet, the
+            // property worker before the figures are added up.
             var until = DateTime.Now.AddSeconds(30);
-            while ((_machines == null || !(isDiscover || _machines.Where(m => m.IsRunning).All(m => m.IOPS > 0))) && DateTime.Now < until)
+            while ((_machines == null || !(isDiscover || _machines.Length > 0 && _machines.Where(m => m.IsRunning).All(m => m.IOPS > 0))) && DateTime.Now < until)
             {
                 Thread.Sleep(50);
             }

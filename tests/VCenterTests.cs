@@ -56,8 +56,9 @@ namespace TalvoTra.Tests
         private Dictionary<string, VirtualMachine> Collect(PollingSettings polling)
         {
             Assert.Null(vCenterController.GetDataFromServer(Settings, Handle, polling, false));
-            var result = WaitFor(machines => machines.Where(m => m.IsRunning).All(m => m.IOPS > 0));
-            // The property worker may report Success while the performance worker is still adding up.
+            var result = WaitFor(machines => machines.Length > 0 && machines.Where(m => m.IsRunning).All(m => m.IOPS > 0));
+            // Either worker may report Success before the other is done: the performance worker with no
+            // machines yet, the property worker while the figures are still being added up.
             Thread.Sleep(200);
             return result;
         }
