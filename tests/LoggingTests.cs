@@ -27,6 +27,7 @@ namespace TalvoTra.Tests
                 log.Warning("Test", "kept {0}", marker);
                 log.Error("Test", "error " + marker);
                 log.Info("Test", "dropped " + marker);
+                log.Debug("Test", "dropped " + marker);
                 Assert.DoesNotContain(marker, ReadLog());
 
                 log.Flush();

@@ -112,6 +112,8 @@ namespace TalvoTra.Tests
             Assert.Equal(50, machines["web01"].NetInTraffic, 1);
             Assert.Equal(25, machines["web01"].NetOutTraffic, 1);
             Assert.Equal(10, machines["db01"].IOPS, 1);
+            // build01's received counter has no data (-1); its other figures keep their window.
+            Assert.Equal(new double[] { 1, 0, 20 }, new[] { machines["build01"].IOPS, machines["build01"].NetInTraffic, machines["build01"].NetOutTraffic });
             Assert.Equal(0, machines["old01"].IOPS);
             Assert.Equal(1800, machines["web01"].PefData.IOPS.Seconds);
             Assert.Equal("localhost", vCenterController.GetRunningHost());

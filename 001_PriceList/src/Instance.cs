@@ -402,6 +402,7 @@ namespace PriceList
             }
 
             clone.Cpu = Cpu;
+            clone.DefaultInstance = DefaultInstance;
             clone.Location = Location;
             clone.Memory = Memory;
             clone.Name = Name;

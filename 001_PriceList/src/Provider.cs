@@ -204,9 +204,9 @@ namespace PriceList
 		/// <param name="providerNode">Current provider node from config file.</param>
 		private void LoadInstances(XmlNode providerNode)
 		{
-			// Selects by provider name from the document root, so two providers with the same name
-			// would load each other's instances.
-			XmlNodeList instances = providerNode.SelectNodes("//talvotra/pricelist/provider[@name='" + Name + "']/instances/instance");
+			// Selects below this provider's own node, so a provider without a name, or sharing
+			// one, loads its own instances.
+			XmlNodeList instances = providerNode.SelectNodes("instances/instance");
 
 			if (instances != null)
 			{

@@ -116,10 +116,10 @@ namespace TalvoTra.Core
                                 }
                             }
                         }
-                        catch (Exception)
+                        catch (Exception ex) when (!(ex is IOException))
                         {
-                            // Returning here drops this batch of entries. No later write attempt
-                            // is made for it.
+                            // Returning here drops this batch of entries. An IOException, such as a
+                            // locked file, goes on to the retry below instead.
                             return;
                         }
                         finally

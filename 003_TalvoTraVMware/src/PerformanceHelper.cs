@@ -25,6 +25,7 @@ namespace TalvoTra.VMware
 
         private Action<string> _notification = null;
         private bool _isPollingRunning = false;
+        private readonly object _pollingSync = new object();
         private string[] _counters = new string[] { "disk.numberRead.summation", "disk.numberWrite.summation", "net.received.average", "net.transmitted.average" };
 
         private vCenterController _controller = null;
@@ -141,6 +142,8 @@ namespace TalvoTra.VMware
             {
                 vCenterController.Log.Error(_logContext, string.Format("{0}\n{1}", "Cannot save polling data to the file.", ex.ToString()));
                 _controller.CallAction(ex, ErrorMessageType.Error);
+                // The message keeps the controller from reporting Success for the failed load.
+                _notification(ex.Message);
             }
         }
 
@@ -186,15 +189,21 @@ namespace TalvoTra.VMware
             {
                 vCenterController.Log.Error(_logContext, string.Format("{0}\n{1}", "Cannot get performance data.", ex.ToString()));
                 _controller.CallAction(ex, ErrorMessageType.Error);
+                _notification(ex.Message);
             }
         }
 
         private bool ValidatePollingStart()
         {
-            // The _isPollingRunning check prevents a second polling loop. The flag is only set
-            // inside DataPolling itself, so two work items queued close together could both pass
-            // this check.
-            return !_controller.CanceleationPending && _controller.PollingSettings.RunPolling && !_isPollingRunning;
+            // The _isPollingRunning check prevents a second polling loop. The flag is set here,
+            // under its lock, so of two work items queued close together only one passes.
+            bool start = !_controller.CanceleationPending && _controller.PollingSettings.RunPolling;
+            lock (_pollingSync)
+            {
+                start = start && !_isPollingRunning;
+                _isPollingRunning = _isPollingRunning || start;
+            }
+            return start;
         }
 
         private void DataPolling(object inTime)
@@ -366,7 +375,8 @@ namespace TalvoTra.VMware
                                 vCenterController.Log.Error(_logContext, "Cannot get valid history data from server");
                                 continue;
                             }
-                            lock (_syncObj)
+                            // The controller adds to and saves the same list under its own lock.
+                            lock (vCenterController._syncObj)
                             {
                                 if (_vmList != null)
                                 {
@@ -453,21 +463,23 @@ namespace TalvoTra.VMware
             IEnumerable<int> result = delayCounts.Select(sv => int.Parse(sv));
             double totalDispatchs = 0;
             int skippedBefore = 0;
+            bool valueSeen = false;
             foreach (int v in result)
             {
                 if (v > -1)
                 {
                     totalDispatchs += v;
+                    valueSeen = true;
                 }
-                else
+                else if (!valueSeen)
                 {
                     skippedBefore++;
                 }
             }
             // Leading entries of -1 have no data. The start is pushed forward by one interval for
-            // each one. Example: two -1 values at 20 s move the start 40 s later. Any -1 is
-            // counted this way, including ones that are not leading.
-            period[0] = period[0].AddSeconds(skippedBefore * sampleInterval);
+            // each one. Example: two -1 values at 20 s move the start 40 s later. The entity's
+            // other series share the period, so this series gets a copy of its own.
+            period = new DateTime[] { period[0].AddSeconds(skippedBefore * sampleInterval), period[1] };
             switch (name.ToLowerInvariant())
             {
                 case "disk.numberwrite.summation":

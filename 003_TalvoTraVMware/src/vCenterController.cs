@@ -58,7 +58,7 @@ namespace TalvoTra.VMware
 
 		bool _canceleationPending;
 
-		static object _syncObj = new object();
+		internal static object _syncObj = new object();
 
 		PerformanceHelper _perfHelper;
 		#endregion
@@ -247,6 +247,11 @@ namespace TalvoTra.VMware
 				_isIPValidated = true;
 			}
 
+			// A reused controller closes its earlier session first, unless the performance helper
+			// polls on it.
+			if (_perfHelper == null && IsConnected()) {
+				_svcConnection.Disconnect();
+			}
 			_svcConnection = new SvcConnection("ServiceInstance");
 			_svcConnection.Connect(string.Format("https://{0}/sdk", ConnectionSettings.Host), ConnectionSettings.Username, ConnectionSettings.Password, ConnectionSettings.ProxyUsername, ConnectionSettings.ProxyPassword, PollingSettings.TimeOut);
 			_util = new ServiceUtil(_svcConnection);
@@ -320,7 +325,9 @@ namespace TalvoTra.VMware
 		{
 			try {
 				if (PollingSettings != null && PollingSettings.UseDataStoring) {
-					lock (_syncFileAccess) {
+					// The workers add machines and figures under _syncObj, so it is held while the
+					// list is walked; it is taken first, as CallAction's callback may save too.
+					lock (_syncObj) lock (_syncFileAccess) {
 						XmlDocument doc = new XmlDocument();
 						XmlElement rootElement = null;
 						if (File.Exists(_dataStoreFileName)) {
@@ -398,8 +405,12 @@ namespace TalvoTra.VMware
 			try {
 				if (!CanceleationPending) {
 					Interlocked.Increment(ref _threadsCount);
-					GetVMList();
-					Interlocked.Decrement(ref _threadsCount);
+					try {
+						GetVMList();
+					}
+					finally {
+						Interlocked.Decrement(ref _threadsCount);
+					}
 				}
 				// When cancellation is pending the counter is not touched, so Success can still be
 				// reported here.

@@ -76,7 +76,7 @@ namespace PriceList.Budget
 					}
 
 					// sort it just to be safe.
-					overageDescriptors.Sort((x, y) => (int)(x.Min - y.Min));
+					overageDescriptors.Sort((x, y) => x.Min.CompareTo(y.Min));
 
 					// make sure that includes the "in overage quota" units
 					if (overageDescriptors[0].Min > 0)
