@@ -546,7 +546,7 @@ namespace PriceList
         public string GetLocalPriceString(double priceInUsd)
         {
             var currency = GetLocalCurrency();
-            var ratio = currency.Ratio * priceInUsd;
+            var localPrice = currency.Ratio * priceInUsd;
 
             if (!CultureInfo.CurrentCulture.Name.Equals(currency.GetCulture().Name))
             {
@@ -555,29 +555,29 @@ namespace PriceList
                 var r = new RegionInfo(CultureInfo.CurrentCulture.Name);
 
                 // Keeps the number formatting of the UI culture but removes its currency symbol.
-                var tempString = ratio.ToString("c", CultureInfo.CurrentCulture).Replace(r.CurrencySymbol, "").Trim();
+                var amount = localPrice.ToString("c", CultureInfo.CurrentCulture).Replace(r.CurrencySymbol, "").Trim();
                 
                 r = new RegionInfo(currency.GetCulture().Name);
 
-                var tempString2 = ratio.ToString("c", currency.GetCulture());
+                var currencyFormatted = localPrice.ToString("c", currency.GetCulture());
 
                 // The configured culture decides whether its symbol goes in front of or after the
                 // amount.
-                var symbolIndex = tempString2.IndexOf(r.CurrencySymbol);
+                var symbolIndex = currencyFormatted.IndexOf(r.CurrencySymbol);
 
                 if (symbolIndex == 0)
                 {
                     // E.g. symbol first gives "$1,234.50", otherwise "1.234,50 €" with a space
                     // before the symbol.
-                    return string.Format("{0}{1}", r.CurrencySymbol, tempString);
+                    return string.Format("{0}{1}", r.CurrencySymbol, amount);
                 }
                 else
                 {
-                    return string.Format("{0} {1}", tempString, r.CurrencySymbol);
+                    return string.Format("{0} {1}", amount, r.CurrencySymbol);
                 }
             }
 
-            return ratio.ToString("c", currency.GetCulture());
+            return localPrice.ToString("c", currency.GetCulture());
         }
 
         public string GetIsoCurrencySymbol(string cultureName)

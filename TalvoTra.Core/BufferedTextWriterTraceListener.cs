@@ -43,7 +43,7 @@ namespace TalvoTra.Core
         /// Swaps the buffer out under its lock, then writes the copy under the file lock. Any
         /// entries that arrive meanwhile go into the fresh buffer.
         /// </summary>
-        private void OnTimerTick(object status)
+        private void WritePendingMessages()
         {
             List<string> pending;
             lock (this._bufferLock)
@@ -159,7 +159,7 @@ namespace TalvoTra.Core
         /// </summary>
         public override void Flush()
         {
-            this.OnTimerTick(null);
+            this.WritePendingMessages();
             base.Flush();
         }
 

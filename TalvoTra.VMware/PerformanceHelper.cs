@@ -457,18 +457,18 @@ namespace TalvoTra.VMware
 
         private void CalculatePerformanceData(PerformanceTimeData pData, DateTime[] period, int sampleInterval, string name, PerfMetricSeriesCSV val)
         {
-            string[] delayCounts = val.value.Split(new char[] { ',' });
+            string[] samples = val.value.Split(new char[] { ',' });
             // int.Parse throws on any non-integer value, which drops the whole series for that
             // entity through the caller's catch.
-            IEnumerable<int> result = delayCounts.Select(sv => int.Parse(sv));
-            double totalDispatchs = 0;
+            IEnumerable<int> result = samples.Select(sv => int.Parse(sv));
+            double total = 0;
             int skippedBefore = 0;
             bool valueSeen = false;
             foreach (int v in result)
             {
                 if (v > -1)
                 {
-                    totalDispatchs += v;
+                    total += v;
                     valueSeen = true;
                 }
                 else if (!valueSeen)
@@ -483,21 +483,21 @@ namespace TalvoTra.VMware
             switch (name.ToLowerInvariant())
             {
                 case "disk.numberwrite.summation":
-                    pData.IOPS.UpdatePerfData(totalDispatchs, period);
+                    pData.IOPS.UpdatePerfData(total, period);
                     break;
                 case "disk.numberread.summation":
                     // Reads only add to the IOPS sum, after the write counter case has made the full
                     // update.
-                    pData.IOPS.UpdateSumOnly(totalDispatchs, period);
+                    pData.IOPS.UpdateSumOnly(total, period);
                     break;
                 case "net.received.average":
                     // Network counters are averages (KBps), so the sum of per-sample rates times
                     // the sample interval gives the total KB over the period. Example: rates 5 and
                     // 7 at 20 s give 240.
-                    pData.NetworkIn.UpdatePerfData(totalDispatchs * sampleInterval, period);
+                    pData.NetworkIn.UpdatePerfData(total * sampleInterval, period);
                     break;
                 case "net.transmitted.average":
-                    pData.NetworkOut.UpdatePerfData(totalDispatchs * sampleInterval, period);
+                    pData.NetworkOut.UpdatePerfData(total * sampleInterval, period);
                     break;
                 default:
                     break;
