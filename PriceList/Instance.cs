@@ -306,8 +306,7 @@ namespace PriceList
                     }
                     else
                     {
-                        var compareValue = value;
-                        if (compareValue > price && value != null)
+                        if (value > price)
                         {
                             value = price;
                         }

@@ -311,7 +311,7 @@ namespace PriceList
 					sum += instance.GetBasePrice();
 					counter++;
 				}
-				catch (System.NotSupportedException)
+				catch (NotSupportedException)
 				{
 					//Not supported
 				}
@@ -323,7 +323,7 @@ namespace PriceList
 					sum += instance.GetBasePrice();
 					counter++;
 				}
-				catch (System.NotSupportedException)
+				catch (NotSupportedException)
 				{
 					//Not supported
 				}

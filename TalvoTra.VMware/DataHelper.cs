@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Vim25Api;
 using TalvoTra.Core;
 
@@ -11,7 +12,7 @@ namespace TalvoTra.VMware
         {
             // Throws when no property has the name, matched ignoring case; the cast throws if the
             // value is not of type T.
-            return (T)((object)System.Linq.Enumerable.First(obj.propSet, dp => dp.name.Equals(name, StringComparison.InvariantCultureIgnoreCase)).val);
+            return (T)obj.propSet.First(dp => dp.name.Equals(name, StringComparison.InvariantCultureIgnoreCase)).val;
         }
 
         public static string[] MakeTypeInfo(string type, ICollection<string> properties)

@@ -13,7 +13,7 @@ namespace TalvoTra.VMware
         private const string _logContext = "PerformanceHelper";
 
         private object _syncObj = new object();
-        private Vim25Api.ObjectContent[] _objectContents;
+        private ObjectContent[] _objectContents;
         private List<PerfMetricId> _metricIds = new List<PerfMetricId>();
         private Dictionary<int, string> _counterToID = new Dictionary<int, string>();
         private List<VirtualMachine> _vmList = new List<VirtualMachine>();
@@ -424,12 +424,12 @@ namespace TalvoTra.VMware
                 // The sample info alternates interval and timestamp, so split[1] is the first
                 // timestamp and the last element is the newest. A single-field string makes
                 // split[1] throw.
-                if (DateTime.TryParse(split[1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out period))
+                if (DateTime.TryParse(split[1], CultureInfo.InvariantCulture, DateTimeStyles.None, out period))
                 {
                     result[0] = period;
                 }
 
-                if (DateTime.TryParse(split[split.Length - 1], System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out period))
+                if (DateTime.TryParse(split[split.Length - 1], CultureInfo.InvariantCulture, DateTimeStyles.None, out period))
                 {
                     result[1] = period;
                 }

@@ -29,7 +29,7 @@ namespace TalvoTra.VMware
             {
                 // With no recorded windows the rate is reported as 0 instead of dividing by zero.
                 if (_perfData.IOPS.Seconds != 0)
-                    return (double)_perfData.IOPS.SampleValue / (double)_perfData.IOPS.Seconds;
+                    return _perfData.IOPS.SampleValue / _perfData.IOPS.Seconds;
                 return 0;
             }
         }
@@ -38,7 +38,7 @@ namespace TalvoTra.VMware
             get
             {
                 if (_perfData.NetworkOut.Seconds != 0)
-                    return (double)_perfData.NetworkOut.SampleValue / (double)_perfData.NetworkOut.Seconds;
+                    return _perfData.NetworkOut.SampleValue / _perfData.NetworkOut.Seconds;
                 return 0;
             }
         }
@@ -47,7 +47,7 @@ namespace TalvoTra.VMware
             get
             {
                 if (_perfData.NetworkIn.Seconds != 0)
-                    return (double)_perfData.NetworkIn.SampleValue / (double)_perfData.NetworkIn.Seconds;
+                    return _perfData.NetworkIn.SampleValue / _perfData.NetworkIn.Seconds;
                 return 0;
             }
         }
@@ -70,9 +70,9 @@ namespace TalvoTra.VMware
             get
             {
                 return string.Format("{0} RAM, {1} CPU, {2} HDD"
-                    , ConvertValue((double)RAM / 1024, "MB", "GB", 1024)
-                    , ConvertValue((double)CPU / 1000, "MHz", "GHz", 1000)
-                    , ConvertValue((double)HDD / 1048576, "MB", "GB", 1024));
+                    , ConvertValue(RAM / 1024, "MB", "GB", 1024)
+                    , ConvertValue(CPU / 1000, "MHz", "GHz", 1000)
+                    , ConvertValue(HDD / 1048576, "MB", "GB", 1024));
             }
         }
 
@@ -374,7 +374,7 @@ namespace TalvoTra.VMware
 
             // Example: 100 over 10 s is 10 per second; a new period of value 50 overlapping 4 s
             // gives 100 - 40 + 50 = 110.
-            this.SampleValue -= avgValue * (double)secondsToRemove;
+            this.SampleValue -= avgValue * secondsToRemove;
             this.SampleValue += val;
         }
 

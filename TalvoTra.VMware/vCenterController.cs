@@ -95,11 +95,9 @@ namespace TalvoTra.VMware
 
 		public bool CanceleationPending {
 			get { 
-				bool result;
 				lock (_syncObj) {
-					result = _canceleationPending;
+					return _canceleationPending;
 				}
-				return result;
 			}
 			set {
 				lock (_syncObj) {
